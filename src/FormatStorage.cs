@@ -42,7 +42,7 @@ static class Fat32Formatter
   stream.Position=0;for(long off=0;off<metaEnd;){stop.ThrowIfCancellationRequested();int n=(int)Math.Min(buf.Length,metaEnd-off);stream.Write(buf,0,n);off+=n;if(progress!=null)progress((int)(off*90/metaEnd));}
   // The boot sector declares 32 reserved sectors, 2 FATs, root at cluster 2, FSInfo at sector 1
   // and a backup boot sector at 6. These must match the writes below.
-  var boot=new byte[sector];boot[0]=0xEB;boot[1]=0x58;boot[2]=0x90;Text(boot,3,"MSWIN4.1");W16(boot,11,sector);boot[13]=(byte)L.ClusterSectors;W16(boot,14,32);boot[16]=2;boot[21]=0xF8;W16(boot,24,63);W16(boot,26,255);W32(boot,28,hiddenSectors);W32(boot,32,L.Total);W32(boot,36,L.FatSectors);W32(boot,44,2);W16(boot,48,1);W16(boot,50,6);boot[64]=0x80;boot[66]=0x29;W32(boot,67,(uint)DateTime.UtcNow.Ticks);Text(boot,71,"LANTEDOR  ");Text(boot,82,"FAT32   ");boot[510]=0x55;boot[511]=0xaa;
+  var boot=new byte[sector];boot[0]=0xEB;boot[1]=0x58;boot[2]=0x90;Text(boot,3,"MSWIN4.1");W16(boot,11,sector);boot[13]=(byte)L.ClusterSectors;W16(boot,14,32);boot[16]=2;boot[21]=0xF8;W16(boot,24,63);W16(boot,26,255);W32(boot,28,hiddenSectors);W32(boot,32,L.Total);W32(boot,36,L.FatSectors);W32(boot,44,2);W16(boot,48,1);W16(boot,50,6);boot[64]=0x80;boot[66]=0x29;W32(boot,67,(uint)DateTime.UtcNow.Ticks);Text(boot,71,"LANTEDOR   ");Text(boot,82,"FAT32   ");boot[510]=0x55;boot[511]=0xaa;
   // The free count leaves out cluster 2, which the root directory takes. The next-free hint is
   // therefore 3.
   var fs=new byte[sector];W32(fs,0,0x41615252);W32(fs,484,0x61417272);W32(fs,488,L.Clusters-1);W32(fs,492,3);W32(fs,508,0xAA550000);
@@ -51,7 +51,7 @@ static class Fat32Formatter
   // Entries 0 and 1 are reserved, and entry 2 marks the root directory as a single-cluster chain.
   var fat=new byte[sector];W32(fat,0,0x0FFFFFF8);W32(fat,4,0x0FFFFFFF);W32(fat,8,0x0FFFFFFF);
   write(32L*sector,fat);write((32L+L.FatSectors)*sector,fat);
-  var dot=new byte[sector];Text(dot,0,"LANTEDOR  ");dot[11]=0x08;
+  var dot=new byte[sector];Text(dot,0,"LANTEDOR   ");dot[11]=0x08;
   write(L.DataOffset,dot);
   stream.Flush();if(progress!=null)progress(100);
  }
