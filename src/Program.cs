@@ -9,7 +9,7 @@ using System.Windows.Forms;
 namespace LanteDor {
  static class Program {
   [STAThread]
-  static void Main(){
+  static int Main(string[] words){
    // DiscUtils assemblies are loaded from embedded resources named "<assembly name>.dll". Any
    // other name, or a missing resource, returns null so normal resolution failure applies.
    AppDomain.CurrentDomain.AssemblyResolve+=(_,args)=>{
@@ -20,8 +20,34 @@ namespace LanteDor {
      using(var memory=new MemoryStream()){stream.CopyTo(memory);return Assembly.Load(memory.ToArray());}
     }
    };
-   Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);Application.Run(new WriterWindow());
+   if(words.Length>0)return Command(words);
+   Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);Application.Run(new WriterWindow());return 0;
   }
+
+  /// <summary>
+  /// Console commands for the disk layer's jobs that the window does not offer. Any failure prints
+  /// its message and exits with 1.
+  /// </summary>
+  static int Command(string[] args){
+   try{
+    if(args[0]=="disks" && args.Length==1){
+     var inventory=DiskTools.ReadInventory();
+     foreach(var disk in inventory.Disks)Console.WriteLine(disk+(DiskTools.CanOverwrite(disk)?" · запись разрешена":" · только диагностика"));
+     foreach(var volume in inventory.Volumes)Console.WriteLine(volume);
+     foreach(var warning in inventory.Warnings)Console.WriteLine("Предупреждение: "+warning);
+    }else if(args[0]=="smart" && args.Length==2)Console.Write(DiskTools.Smart(DiskNumber(args[1])));
+    else if(args[0]=="chkdsk" && (args.Length==2 || args.Length==3 && args[2]=="/f")){
+     var volume=DiskTools.Volumes().FirstOrDefault(v=>string.Equals(v.Letter,args[1].TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase))??throw new IOException("Том "+args[1]+" не найден.");
+     Console.WriteLine(DiskTools.Repair(DiskNumber(volume.DiskNumber.ToString()),volume,args.Length==3,CancellationToken.None,null));
+    }else if(args[0]=="image" && args.Length==3){
+     DiskTools.WriteImage(DiskNumber(args[1]),args[2],CancellationToken.None,percent=>Console.Write("\r"+percent+" %"));
+     Console.WriteLine("\rОбраз записан и проверен.");
+    }else{Console.WriteLine("Использование: LanteDor.exe [disks | smart N | chkdsk X: [/f] | image N ФАЙЛ]");return 1;}
+    return 0;
+   }catch(Exception exception){Console.WriteLine(exception.Message);return 1;}
+  }
+
+  static DiskTools.Disk DiskNumber(string number){int n;return (int.TryParse(number,out n)?DiskTools.Disks().Find(disk=>disk.Number==n):null)??throw new IOException("Диск "+number+" не найден.");}
  }
 
  sealed class WriterWindow : Form {
