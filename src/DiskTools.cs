@@ -67,10 +67,10 @@ internal static class DiskTools {
                 // extents need 8 + 24 * 50 = 1208 bytes. After three attempts the layout is
                 // treated as unstable and writing is refused.
                 if (err==234 && n >= 4) { int count=BitConverter.ToInt32(data,0); if (count>0 && count<=4096 && 8+24*count>size) { size=8+24*count; continue; } }
-                // Only when the media query reports type 2 is a failed volume returned with no
+                // Only when the device query reports type 2 is a failed volume returned with no
                 // extents, so it is skipped rather than blocking the write. Every other failure
                 // throws.
-                if (skipOptical) try { var media=Io(h,0x002D1080,12); if (BitConverter.ToUInt32(media,0)==2) return new List<Volume>(); }
+                if (skipOptical) try { var device=Io(h,0x002D1080,12); if (BitConverter.ToUInt32(device,0)==2) return new List<Volume>(); }
                     catch (Win32Exception) { } catch (IOException) { }
                 throw new IOException("Не удалось проверить том перед записью: "+path,new Win32Exception(err)); }
             throw new IOException("Разметка тома меняется; запись запрещена."); } }
@@ -128,9 +128,9 @@ internal static class DiskTools {
     static HashSet<int> ProtectedDisks(IEnumerable<string> additional) { var result=new HashSet<int>(); foreach (string p in new[]{Environment.GetFolderPath(Environment.SpecialFolder.Windows),
         Paths.AppDir,Environment.GetFolderPath(Environment.SpecialFolder.System),Path.GetTempPath()}.Concat(additional??new string[0]))
         if (!string.IsNullOrWhiteSpace(p)) result.Add(PathDisk(p));
-        using (var s=SmartQuery("root\\cimv2","SELECT DiskIndex FROM Win32_DiskPartition WHERE BootPartition=True")) using (var r=s.Get()) foreach (ManagementObject o in r) using (o) result.Add(Convert.ToInt32(o["DiskIndex"]));
-        using (var s=SmartQuery("root\\cimv2","SELECT Name FROM Win32_PageFileUsage")) using (var r=s.Get()) foreach (ManagementObject o in r) using (o) result.Add(PathDisk(Convert.ToString(o["Name"])));
-        using (var s=SmartQuery("root\\cimv2","SELECT DeviceID FROM Win32_Volume WHERE BootVolume=True OR SystemVolume=True")) using (var r=s.Get()) foreach (ManagementObject o in r) using (o) result.Add(Extent(Convert.ToString(o["DeviceID"])).DiskNumber);
+        using (var s=WmiQuery("root\\cimv2","SELECT DiskIndex FROM Win32_DiskPartition WHERE BootPartition=True")) using (var r=s.Get()) foreach (ManagementObject o in r) using (o) result.Add(Convert.ToInt32(o["DiskIndex"]));
+        using (var s=WmiQuery("root\\cimv2","SELECT Name FROM Win32_PageFileUsage")) using (var r=s.Get()) foreach (ManagementObject o in r) using (o) result.Add(PathDisk(Convert.ToString(o["Name"])));
+        using (var s=WmiQuery("root\\cimv2","SELECT DeviceID FROM Win32_Volume WHERE BootVolume=True OR SystemVolume=True")) using (var r=s.Get()) foreach (ManagementObject o in r) using (o) result.Add(Extent(Convert.ToString(o["DeviceID"])).DiskNumber);
         return result; }
     static bool InventoryError(Exception e) {
         return e is Win32Exception || e is ManagementException || e is IOException || e is UnauthorizedAccessException; }
@@ -173,7 +173,7 @@ internal static class DiskTools {
     public static List<Disk> Disks() { return Disks(null); }
     static List<Disk> Disks(Action<string> warning) {
         var result=new List<Disk>();
-        using (var s=SmartQuery("root\\cimv2","SELECT * FROM Win32_DiskDrive")) using (var r=s.Get()) foreach(ManagementObject o in r) using (o) { int n; long size;
+        using (var s=WmiQuery("root\\cimv2","SELECT * FROM Win32_DiskDrive")) using (var r=s.Get()) foreach(ManagementObject o in r) using (o) { int n; long size;
             // Rows without a valid Index are skipped. Size may stay 0 here because InspectDisk
             // replaces it with the length read from the device.
             if (!int.TryParse(Metadata(o,"Index"),out n) || n<0) continue;
@@ -207,8 +207,8 @@ internal static class DiskTools {
         // fails, the handles opened so far are released.
         try { foreach (var v in WriteVolumes(number, VolumePaths(), p => ReadExtents(p, true), stop)) { var h = Open(v.Path,Read|Write); handles.Add(h); Io(h,0x00090018,0); Io(h,0x00090020,0); } return handles;
         } catch { foreach (var h in handles) h.Dispose(); throw; } }
-    static void CheckHandle(SafeFileHandle h, Disk expected) { var media = Io(h,0x002D1080,12); var length = Io(h,0x0007405C,8);
-        if (BitConverter.ToInt32(media,4) != expected.Number || BitConverter.ToInt64(length,0)!=expected.Bytes) throw new IOException("Изменилась идентичность/ёмкость диска."); }
+    static void CheckHandle(SafeFileHandle h, Disk expected) { var device = Io(h,0x002D1080,12); var length = Io(h,0x0007405C,8);
+        if (BitConverter.ToInt32(device,4) != expected.Number || BitConverter.ToInt64(length,0)!=expected.Bytes) throw new IOException("Изменилась идентичность/ёмкость диска."); }
     public static void WriteImage(Disk disk,string image,CancellationToken stop,Action<int> progress) {
         stop.ThrowIfCancellationRequested(); Validate(disk,true,image); var imageLength=new FileInfo(image).Length; if (imageLength<=0 || imageLength>disk.Bytes) throw new IOException("Образ пуст или больше выбранного диска.");
         var locks=LockDisk(disk.Number,stop);
@@ -227,10 +227,10 @@ internal static class DiskTools {
         using (var h=Open(@"\\.\PhysicalDrive"+disk.Number,0)) Io(h,0x00070140,0); }
     internal static void CopyImage(Stream source,Stream target,long bytes,int sector,CancellationToken stop,Action<int> progress) {
         if (bytes<=0 || (sector!=512 && sector!=4096)) throw new IOException("Неверный размер образа/сектора.");
-        var buffer=new byte[1048576]; long pos=0; using (var disk=SHA256.Create()) using (var copy=SHA256.Create()) {
+        var buffer=new byte[1048576]; long pos=0; using (var imageHash=SHA256.Create()) using (var writtenHash=SHA256.Create()) {
             while (pos<bytes) { stop.ThrowIfCancellationRequested(); int want=(int)Math.Min(buffer.Length,bytes-pos); int got=0;
                 while (got<want) { int n=source.Read(buffer,got,want-got); if (n==0) throw new IOException("Неполный образ."); got+=n; }
-                disk.TransformBlock(buffer,0,got,null,0);
+                imageHash.TransformBlock(buffer,0,got,null,0);
                 // Raw disk writes must be whole sectors, so the tail is zero-padded. Only the real
                 // image bytes are hashed. For example, a last chunk of 1000 bytes with 512-byte
                 // sectors writes 1024 bytes, 24 of them zeros. The 1 MiB buffer is a multiple of
@@ -240,7 +240,7 @@ internal static class DiskTools {
                 // Progress runs from 0 to 50 while writing and from 50 to 100 while verifying.
                 target.Write(buffer,0,padded); pos+=got; if (progress!=null) progress((int)(pos*50/bytes));
             }
-            disk.TransformFinalBlock(new byte[0],0,0);
+            imageHash.TransformFinalBlock(new byte[0],0,0);
             // Flush(true) pushes the data through to the device before it is read back for
             // verification.
             target.Flush(); if (target is FileStream) ((FileStream)target).Flush(true);
@@ -250,10 +250,10 @@ internal static class DiskTools {
                 // the first want bytes are hashed. The two digests then cover exactly the same
                 // image bytes.
                 int padded=(want+sector-1)/sector*sector; int got=0; while (got<padded) { int n=target.Read(buffer,got,padded-got); if (n==0) throw new IOException("Неполная проверка записи."); got+=n; }
-                copy.TransformBlock(buffer,0,want,null,0); pos+=want; if (progress!=null) progress((int)(50+pos*50/bytes));
+                writtenHash.TransformBlock(buffer,0,want,null,0); pos+=want; if (progress!=null) progress((int)(50+pos*50/bytes));
             }
-            copy.TransformFinalBlock(new byte[0],0,0);
-            if (!disk.Hash.SequenceEqual(copy.Hash)) throw new IOException("SHA-256 записанного образа не совпал."); }
+            writtenHash.TransformFinalBlock(new byte[0],0,0);
+            if (!imageHash.Hash.SequenceEqual(writtenHash.Hash)) throw new IOException("SHA-256 записанного образа не совпал."); }
     }
     public static void FormatFat32(Disk disk,Volume volume,CancellationToken stop,Action<int> progress) {
         stop.ThrowIfCancellationRequested();
@@ -274,10 +274,10 @@ internal static class DiskTools {
         // Repair mode requires the full protection check. A read-only check only requires the disk
         // identity to be unchanged.
         if (repair) Validate(disk,false); else if (!SameDisk(disk,Disks().Find(d=>d.Number==disk.Number))) throw new IOException("Диск изменился.");
-        var shared = new StringBuilder();
+        var output = new StringBuilder();
         using(var p=new Process()) { p.StartInfo=new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System),"chkdsk.exe"),
             volume.Letter.Substring(0,2)+(repair?" /f":"")){ UseShellExecute=false, CreateNoWindow=true, RedirectStandardOutput=true,RedirectStandardError=true,RedirectStandardInput=true };
-        DataReceivedEventHandler onData=(_,e)=>{ if (e.Data==null) return; lock(shared) shared.AppendLine(e.Data); if (log!=null) log(e.Data); };
+        DataReceivedEventHandler onData=(_,e)=>{ if (e.Data==null) return; lock(output) output.AppendLine(e.Data); if (log!=null) log(e.Data); };
         // Any prompt is answered with N and stdin is closed, so chkdsk cannot block waiting for
         // input.
         p.OutputDataReceived+=onData; p.ErrorDataReceived+=onData; p.Start(); p.StandardInput.WriteLine("N"); p.StandardInput.Close();
@@ -288,7 +288,7 @@ internal static class DiskTools {
             if (!repair && stop.IsCancellationRequested) { p.Kill(); p.WaitForExit(); stop.ThrowIfCancellationRequested(); }
         }
         p.WaitForExit();
-        return "CHKDSK: код " + p.ExitCode + "\r\n" + (shared == null ? "" : shared.ToString());
+        return "CHKDSK: код " + p.ExitCode + "\r\n" + (output == null ? "" : output.ToString());
         }
     }
     /// <summary>
@@ -297,7 +297,7 @@ internal static class DiskTools {
     /// </summary>
     static bool MatchesSmart(string instance,string pnp) { return !string.IsNullOrWhiteSpace(pnp) &&
         (instance.StartsWith(pnp.Replace('\\','_'),StringComparison.OrdinalIgnoreCase) || instance.StartsWith(pnp,StringComparison.OrdinalIgnoreCase)); }
-    static ManagementObjectSearcher SmartQuery(string scope,string query) { var search=new ManagementObjectSearcher(scope,query);
+    static ManagementObjectSearcher WmiQuery(string scope,string query) { var search=new ManagementObjectSearcher(scope,query);
         // Every WMI query is capped at 8 seconds, so a hung provider cannot stall the report or
         // the inventory.
         search.Options.Timeout=TimeSpan.FromSeconds(8); return search; }
@@ -324,7 +324,7 @@ internal static class DiskTools {
         text.AppendLine("Ёмкость: "+(disk.Bytes/1073741824.0).ToString("F2")+" ГиБ ("+disk.Bytes+" байт)");
         text.AppendLine("Идентификатор устройства: "+disk.Pnp);
         stop.ThrowIfCancellationRequested();
-        try { using (var search=SmartQuery("root\\cimv2","SELECT * FROM Win32_DiskDrive WHERE Index="+disk.Number))
+        try { using (var search=WmiQuery("root\\cimv2","SELECT * FROM Win32_DiskDrive WHERE Index="+disk.Number))
             using (var rows=search.Get()) foreach (ManagementObject o in rows) using (o) {
                 foreach(var item in new[]{new[]{"FirmwareRevision","Прошивка"},new[]{"BytesPerSector","Размер сектора, байт"},new[]{"Partitions","Разделов"}}) {
                     string v=Metadata(o,item[0]); if (v.Length>0) text.AppendLine(item[1]+": "+v); }
@@ -338,7 +338,7 @@ internal static class DiskTools {
         byte[] values=null,thresholds=null;
         foreach (string cls in new[]{"MSStorageDriver_FailurePredictStatus","MSStorageDriver_FailurePredictData",
             "MSStorageDriver_FailurePredictThresholds"}) { stop.ThrowIfCancellationRequested();
-            try { using (var search=SmartQuery("root\\WMI","SELECT * FROM "+cls)) using (var rows=search.Get()) foreach (ManagementObject o in rows) using (o) {
+            try { using (var search=WmiQuery("root\\WMI","SELECT * FROM "+cls)) using (var rows=search.Get()) foreach (ManagementObject o in rows) using (o) {
                 if (!MatchesSmart(Convert.ToString(SmartValue(o,"InstanceName")),disk.Pnp)) continue;
                 if (cls.EndsWith("Status")) { object predict=SmartValue(o,"PredictFailure");
                     if (predict!=null) { hasData=true; text.AppendLine("ПРОГНОЗ ATA SMART: "+(Convert.ToBoolean(predict)?"ПРОГНОЗИРУЕТСЯ ОТКАЗ":"порог отказа не заявлен устройством")); } }
@@ -349,7 +349,7 @@ internal static class DiskTools {
         // Thresholds may be null here. Only the attribute values are required for the ATA section.
         if (values!=null) { try { text.AppendLine(SmartReport.Ata(values,thresholds)); hasData=true; } catch (IOException e) { sources.Add(e.Message); } }
         stop.ThrowIfCancellationRequested();
-        try { using (var search=SmartQuery(@"root\Microsoft\Windows\Storage","SELECT * FROM MSFT_Disk WHERE Number="+disk.Number))
+        try { using (var search=WmiQuery(@"root\Microsoft\Windows\Storage","SELECT * FROM MSFT_Disk WHERE Number="+disk.Number))
             using (var rows=search.Get()) foreach (ManagementObject o in rows) using (o) {
                 text.AppendLine("ОЦЕНКА WINDOWS STORAGE");
                 ushort health;

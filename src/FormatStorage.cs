@@ -34,25 +34,25 @@ static class Fat32Formatter
  static void Text(byte[]a,int at,string s){Buffer.BlockCopy(Encoding.ASCII.GetBytes(s),0,a,at,s.Length);}
  public static void Format(Stream stream,long bytes,int sector,uint hiddenSectors,CancellationToken stop,Action<int>progress)
  {
-  var L=Calculate(bytes,sector);stop.ThrowIfCancellationRequested();
+  var layout=Calculate(bytes,sector);stop.ThrowIfCancellationRequested();
   if(!stream.CanSeek||!stream.CanWrite)throw new IOException("Том недоступен для записи.");
-  long metaEnd=L.DataOffset+(long)L.ClusterSectors*sector;var buf=new byte[1024*1024];
+  long metaEnd=layout.DataOffset+(long)layout.ClusterSectors*sector;var buf=new byte[1024*1024];
   // The reserved area, both FATs and the root cluster are zeroed first, so any region not written
   // below reads as empty. This pass reports up to 90 percent.
   stream.Position=0;for(long off=0;off<metaEnd;){stop.ThrowIfCancellationRequested();int n=(int)Math.Min(buf.Length,metaEnd-off);stream.Write(buf,0,n);off+=n;if(progress!=null)progress((int)(off*90/metaEnd));}
   // The boot sector declares 32 reserved sectors, 2 FATs, root at cluster 2, FSInfo at sector 1
   // and a backup boot sector at 6. These must match the writes below.
-  var boot=new byte[sector];boot[0]=0xEB;boot[1]=0x58;boot[2]=0x90;Text(boot,3,"MSWIN4.1");W16(boot,11,sector);boot[13]=(byte)L.ClusterSectors;W16(boot,14,32);boot[16]=2;boot[21]=0xF8;W16(boot,24,63);W16(boot,26,255);W32(boot,28,hiddenSectors);W32(boot,32,L.Total);W32(boot,36,L.FatSectors);W32(boot,44,2);W16(boot,48,1);W16(boot,50,6);boot[64]=0x80;boot[66]=0x29;W32(boot,67,(uint)DateTime.UtcNow.Ticks);Text(boot,71,"LANTEDOR   ");Text(boot,82,"FAT32   ");boot[510]=0x55;boot[511]=0xaa;
+  var boot=new byte[sector];boot[0]=0xEB;boot[1]=0x58;boot[2]=0x90;Text(boot,3,"MSWIN4.1");W16(boot,11,sector);boot[13]=(byte)layout.ClusterSectors;W16(boot,14,32);boot[16]=2;boot[21]=0xF8;W16(boot,24,63);W16(boot,26,255);W32(boot,28,hiddenSectors);W32(boot,32,layout.Total);W32(boot,36,layout.FatSectors);W32(boot,44,2);W16(boot,48,1);W16(boot,50,6);boot[64]=0x80;boot[66]=0x29;W32(boot,67,(uint)DateTime.UtcNow.Ticks);Text(boot,71,"LANTEDOR   ");Text(boot,82,"FAT32   ");boot[510]=0x55;boot[511]=0xaa;
   // The free count leaves out cluster 2, which the root directory takes. The next-free hint is
   // therefore 3.
-  var fs=new byte[sector];W32(fs,0,0x41615252);W32(fs,484,0x61417272);W32(fs,488,L.Clusters-1);W32(fs,492,3);W32(fs,508,0xAA550000);
+  var fs=new byte[sector];W32(fs,0,0x41615252);W32(fs,484,0x61417272);W32(fs,488,layout.Clusters-1);W32(fs,492,3);W32(fs,508,0xAA550000);
   Action<long,byte[]> write=delegate(long at,byte[]b){stream.Position=at;stream.Write(b,0,b.Length);};
   write(0,boot);write(6L*sector,boot);write(1L*sector,fs);write(7L*sector,fs);
   // Entries 0 and 1 are reserved, and entry 2 marks the root directory as a single-cluster chain.
   var fat=new byte[sector];W32(fat,0,0x0FFFFFF8);W32(fat,4,0x0FFFFFFF);W32(fat,8,0x0FFFFFFF);
-  write(32L*sector,fat);write((32L+L.FatSectors)*sector,fat);
+  write(32L*sector,fat);write((32L+layout.FatSectors)*sector,fat);
   var dot=new byte[sector];Text(dot,0,"LANTEDOR   ");dot[11]=0x08;
-  write(L.DataOffset,dot);
+  write(layout.DataOffset,dot);
   stream.Flush();if(progress!=null)progress(100);
  }
 }
@@ -63,14 +63,14 @@ static class SmartReport
  internal static string Ata(byte[]data,byte[]thresholds)
  {
   if(data==null||data.Length<362)throw new IOException("Неполный блок атрибутов ATA SMART.");
-  var lim=new System.Collections.Generic.Dictionary<byte,byte>();
+  var limits=new System.Collections.Generic.Dictionary<byte,byte>();
   // The attribute table holds 30 entries of 12 bytes from offset 2. A zero ID marks an unused
   // entry.
-  if(thresholds!=null&&thresholds.Length>=362)for(int o=2;o<362;o+=12)if(thresholds[o]!=0)lim[thresholds[o]]=thresholds[o+1];
+  if(thresholds!=null&&thresholds.Length>=362)for(int o=2;o<362;o+=12)if(thresholds[o]!=0)limits[thresholds[o]]=thresholds[o+1];
   var s=new System.Text.StringBuilder("АТРИБУТЫ ATA SMART\r\nID · Показатель · Текущее / худшее / порог · Исходное значение\r\n");int n=0;
   // The current value is at +3, the worst at +4, and a 6-byte little-endian raw value at +5. A
   // threshold of 0 is treated as unknown.
-  for(int o=2;o<362;o+=12){byte id=data[o];if(id==0)continue;n++;string name;string label=AtaNames.TryGetValue(id,out name)?name:"Атрибут производителя";ulong raw=0;for(int k=0;k<6;k++)raw|=(ulong)data[o+5+k]<<(8*k);byte lim0;bool known=lim.TryGetValue(id,out lim0)&&lim0>0;s.Append(id.ToString("X2")).Append(" · ").Append(label).Append(" · ").Append(data[o+3]).Append(" / ").Append(data[o+4]).Append(" / ").Append(known?lim0.ToString():"нет данных").Append(" · ").Append(raw.ToString(Ru)).Append(" (0x").Append(raw.ToString("X12")).Append(')');if(known&&data[o+3]<=lim0)s.Append(" · ПОРОГ ДОСТИГНУТ");s.AppendLine();}
+  for(int o=2;o<362;o+=12){byte id=data[o];if(id==0)continue;n++;string name;string label=AtaNames.TryGetValue(id,out name)?name:"Атрибут производителя";ulong raw=0;for(int k=0;k<6;k++)raw|=(ulong)data[o+5+k]<<(8*k);byte limit;bool known=limits.TryGetValue(id,out limit)&&limit>0;s.Append(id.ToString("X2")).Append(" · ").Append(label).Append(" · ").Append(data[o+3]).Append(" / ").Append(data[o+4]).Append(" / ").Append(known?limit.ToString():"нет данных").Append(" · ").Append(raw.ToString(Ru)).Append(" (0x").Append(raw.ToString("X12")).Append(')');if(known&&data[o+3]<=limit)s.Append(" · ПОРОГ ДОСТИГНУТ");s.AppendLine();}
   if(n==0)s.AppendLine("Контроллер не передал атрибуты.");
   s.AppendLine("Исходные значения и единицы ATA зависят от производителя. Значения разных моделей напрямую не сравниваются.");return s.ToString();}
  internal static byte[] NvmeQuery()
