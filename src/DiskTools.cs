@@ -108,7 +108,7 @@ internal static class DiskTools {
     /// count as external only when flagged removable. Every other bus, including NVMe and SATA, is
     /// treated as internal.
     /// </summary>
-    static bool ExternalStorage(int bus, bool removable) { return bus==7 || bus==4 ? true : ((bus==12 || bus==13) && removable); }
+    static bool ExternalStorage(int bus, bool removable) { return bus==7 || bus==4 || ((bus==12 || bus==13) && removable); }
     static void ReadStorage(SafeFileHandle handle, out bool external, out string bus) { external=false; bus="тип подключения не определён";
         IntPtr ptr=Marshal.AllocHGlobal(12);
             try { Marshal.Copy(new byte[12],0,ptr,12); var data=new byte[4096]; int n;
@@ -288,7 +288,7 @@ internal static class DiskTools {
             if (!repair && stop.IsCancellationRequested) { p.Kill(); p.WaitForExit(); stop.ThrowIfCancellationRequested(); }
         }
         p.WaitForExit();
-        return "CHKDSK: код " + p.ExitCode + "\r\n" + (output == null ? "" : output.ToString());
+        return "CHKDSK: код " + p.ExitCode + "\r\n" + output;
         }
     }
     /// <summary>
@@ -301,7 +301,7 @@ internal static class DiskTools {
         // Every WMI query is capped at 8 seconds, so a hung provider cannot stall the report or
         // the inventory.
         search.Options.Timeout=TimeSpan.FromSeconds(8); return search; }
-    internal static byte[] ReadNvmeHealth(DiskTools.Disk disk) {
+    internal static byte[] ReadNvmeHealth(Disk disk) {
         var query=SmartReport.NvmeQuery();
         IntPtr buffer=Marshal.AllocHGlobal(query.Length);
         try { Marshal.Copy(query,0,buffer,query.Length);

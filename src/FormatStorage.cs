@@ -100,7 +100,7 @@ static class SmartReport
  static string Temperature(ushort kelvin)
  {
   // 0 and 0xFFFF mean the sensor gives no reading.
-  return(kelvin==0||kelvin==0xFFFF)?"нет данных":((kelvin-273.15)).ToString("F1",Ru)+" °C";
+  return(kelvin==0||kelvin==0xFFFF)?"нет данных":(kelvin-273.15).ToString("F1",Ru)+" °C";
  }
  internal static string Nvme(byte[]data)
  {

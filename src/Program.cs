@@ -322,7 +322,7 @@ namespace LanteDor {
      }
      }
      using(var check=File.OpenRead(target)){using(var sha=System.Security.Cryptography.SHA256.Create()){
-      int read=-1;
+      int read;
       while((read=check.Read(buffer,0,buffer.Length))!=0){
        stop.ThrowIfCancellationRequested();sha.TransformBlock(buffer,0,read,null,0);copied+=read;progress("Копируем и проверяем файлы…",(int)(copied*100/(required*2)));
       }
