@@ -35,19 +35,19 @@ namespace LanteDor {
      foreach(var disk in inventory.Disks)Console.WriteLine(disk+(DiskTools.CanOverwrite(disk)?" · запись разрешена":" · только диагностика"));
      foreach(var volume in inventory.Volumes)Console.WriteLine(volume);
      foreach(var warning in inventory.Warnings)Console.WriteLine("Предупреждение: "+warning);
-    }else if(args[0]=="smart" && args.Length==2)Console.Write(DiskTools.Smart(DiskNumber(args[1])));
+    }else if(args[0]=="smart" && args.Length==2)Console.Write(DiskTools.Smart(DiskByNumber(args[1])));
     else if(args[0]=="chkdsk" && (args.Length==2 || args.Length==3 && args[2]=="/f")){
      var volume=DiskTools.Volumes().FirstOrDefault(v=>string.Equals(v.Letter,args[1].TrimEnd('\\')+"\\",StringComparison.OrdinalIgnoreCase))??throw new IOException("Том "+args[1]+" не найден.");
-     Console.WriteLine(DiskTools.Repair(DiskNumber(volume.DiskNumber.ToString()),volume,args.Length==3,CancellationToken.None,null));
+     Console.WriteLine(DiskTools.Repair(DiskByNumber(volume.DiskNumber.ToString()),volume,args.Length==3,CancellationToken.None,null));
     }else if(args[0]=="image" && args.Length==3){
-     DiskTools.WriteImage(DiskNumber(args[1]),args[2],CancellationToken.None,percent=>Console.Write("\r"+percent+" %"));
+     DiskTools.WriteImage(DiskByNumber(args[1]),args[2],CancellationToken.None,percent=>Console.Write("\r"+percent+" %"));
      Console.WriteLine("\rОбраз записан и проверен.");
     }else{Console.WriteLine("Использование: LanteDor.exe [disks | smart N | chkdsk X: [/f] | image N ФАЙЛ]");return 1;}
     return 0;
    }catch(Exception exception){Console.WriteLine(exception.Message);return 1;}
   }
 
-  static DiskTools.Disk DiskNumber(string number){int n;return (int.TryParse(number,out n)?DiskTools.Disks().Find(disk=>disk.Number==n):null)??throw new IOException("Диск "+number+" не найден.");}
+  static DiskTools.Disk DiskByNumber(string number){int n;return (int.TryParse(number,out n)?DiskTools.Disks().Find(disk=>disk.Number==n):null)??throw new IOException("Диск "+number+" не найден.");}
  }
 
  sealed class WriterWindow : Form {
